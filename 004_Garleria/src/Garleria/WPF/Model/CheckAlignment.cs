@@ -1,0 +1,8 @@
+namespace Garleria.WPF.Model
+{
+    public enum CheckAlignment
+    {
+        Left,
+        Right
+    }
+}

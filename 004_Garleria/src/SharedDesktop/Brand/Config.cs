@@ -1,0 +1,9 @@
+using Brabevik;
+
+namespace SharedDesktop.Brand
+{
+    public class Config : Loadable<Config>
+    {
+        public string BrandName { get; set; }
+    }
+}
