@@ -5,6 +5,8 @@ using Brabevik.Logging;
 using Brabevik.Windows;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     public class SharedLibraryTests
@@ -14,6 +16,7 @@ namespace Tests
         {
             string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".log");
             var echo = new StringWriter();
+            LogC.Flush(); // lines that other tests left in the buffer
             Log.BasicConfigure(file, "{Category,10}|{LevelName}|{Message}|{InterestingObjects}", null, LoggingLevel.INFO, echo);
 
             Log.Info("VPN", "server {0}", "a.example");

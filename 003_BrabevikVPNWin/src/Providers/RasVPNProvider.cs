@@ -5,6 +5,7 @@ using System.IO;
 using System.Threading;
 using System.Linq;
 using Brabevik.Async;
+using Brabevik.Threading;
 using System;
 using DotRas.Design;
 using System.Net;
@@ -100,7 +101,7 @@ namespace Brabevik.VPN.Win.Providers
             _dialer.Timeout = 60000;
             _dialer.StateChanged += (sender, args) =>
             {
-                Log.Objects(LoggingLevel.Debug, "DIALER", args, "State changed");
+                Log.Objects(LoggingLevel.DEBUG, "DIALER", args, "State changed");
                 // A nonzero code or any message counts as failure; the fallback text is built only
                 // when there is no message.
                 if (args.ErrorCode != 0 || !string.IsNullOrEmpty(args.ErrorMessage))

@@ -6,7 +6,7 @@ namespace Brabevik.Logging
 {
     public static class Log
     {
-        private static string _format = "{Asctime} : {Category,10} : {LevelName} : {Message} : {InterestingObjects}";
+        private static string _format = "{0} : {1,10} : {2} : {3} : {4}";
         private static string _dateFormat = "yyyy-MM-dd HH:mm:ss,fff";
         private static LoggingLevel _level = LoggingLevel.DEBUG;
         private static TextWriter _echo;
