@@ -1,0 +1,44 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Tests
+{
+    public class SecurityServiceTests
+    {
+        [Fact]
+        public void RunModeHostsTheServices()
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SecurityService.exe");
+            bool mono = Type.GetType("Mono.Runtime") != null;
+            var info = new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + "--run")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+
+            using (var process = Process.Start(info))
+            {
+                try
+                {
+                    var ready = Task.Run(() =>
+                    {
+                        string line;
+                        while ((line = process.StandardOutput.ReadLine()) != null)
+                            if (line == "Press a key to exit")
+                                return true;
+                        return false;
+                    });
+                    Assert.True(ready.Wait(60000) && ready.Result);
+                    Assert.False(process.HasExited);
+                }
+                finally
+                {
+                    process.Kill();
+                }
+            }
+        }
+    }
+}
