@@ -3,18 +3,12 @@ using System.ServiceModel;
 namespace Engine.Win.ipc.Applications
 {
     [ServiceContract]
-    public interface IApplicationsService
+    public interface IApplicationsService : IVersionService
     {
-        [OperationContract]
-        string GetVersion();
     }
 
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
-    public class ApplicationsService : IApplicationsService
+    public class ApplicationsService : VersionService, IApplicationsService
     {
-        public string GetVersion()
-        {
-            return Engine.Win.SSApp.VERSION_STRING;
-        }
     }
 }

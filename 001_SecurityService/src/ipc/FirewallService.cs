@@ -3,18 +3,12 @@ using System.ServiceModel;
 namespace Engine.Win.ipc.Firewall
 {
     [ServiceContract]
-    public interface IFirewallService
+    public interface IFirewallService : IVersionService
     {
-        [OperationContract]
-        string GetVersion();
     }
 
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
-    public class FirewallService : IFirewallService
+    public class FirewallService : VersionService, IFirewallService
     {
-        public string GetVersion()
-        {
-            return Engine.Win.SSApp.VERSION_STRING;
-        }
     }
 }

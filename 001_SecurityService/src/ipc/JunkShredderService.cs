@@ -3,18 +3,12 @@ using System.ServiceModel;
 namespace Engine.Win.ipc.JunkShredder
 {
     [ServiceContract]
-    public interface IJunkShredderService
+    public interface IJunkShredderService : IVersionService
     {
-        [OperationContract]
-        string GetVersion();
     }
 
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
-    public class JunkShredderService : IJunkShredderService
+    public class JunkShredderService : VersionService, IJunkShredderService
     {
-        public string GetVersion()
-        {
-            return Engine.Win.SSApp.VERSION_STRING;
-        }
     }
 }

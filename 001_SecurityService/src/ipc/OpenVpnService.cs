@@ -3,18 +3,12 @@ using System.ServiceModel;
 namespace Engine.Win.ipc.VPN
 {
     [ServiceContract]
-    public interface IOpenVpnService
+    public interface IOpenVpnService : IVersionService
     {
-        [OperationContract]
-        string GetVersion();
     }
 
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
-    public class OpenVpnService : IOpenVpnService
+    public class OpenVpnService : VersionService, IOpenVpnService
     {
-        public string GetVersion()
-        {
-            return Engine.Win.SSApp.VERSION_STRING;
-        }
     }
 }

@@ -3,18 +3,12 @@ using System.ServiceModel;
 namespace Engine.Win.ipc.SSApp
 {
     [ServiceContract]
-    public interface ISSAppService
+    public interface ISSAppService : IVersionService
     {
-        [OperationContract]
-        string GetVersion();
     }
 
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
-    public class SSAppService : ISSAppService
+    public class SSAppService : VersionService, ISSAppService
     {
-        public string GetVersion()
-        {
-            return Engine.Win.SSApp.VERSION_STRING;
-        }
     }
 }

@@ -3,18 +3,12 @@ using System.ServiceModel;
 namespace Engine.Win.ipc.StartupPrograms
 {
     [ServiceContract]
-    public interface IStartupProgramService
+    public interface IStartupProgramService : IVersionService
     {
-        [OperationContract]
-        string GetVersion();
     }
 
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
-    public class StartupProgramsService : IStartupProgramService
+    public class StartupProgramsService : VersionService, IStartupProgramService
     {
-        public string GetVersion()
-        {
-            return Engine.Win.SSApp.VERSION_STRING;
-        }
     }
 }
