@@ -9,7 +9,7 @@ namespace Tests
     public class SecurityServiceTests
     {
         [Fact]
-        public void RunModeHostsTheServices()
+        public async Task RunModeHostsTheServices()
         {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SecurityService.exe");
             bool mono = Type.GetType("Mono.Runtime") != null;
@@ -31,7 +31,8 @@ namespace Tests
                                 return true;
                         return false;
                     });
-                    Assert.True(ready.Wait(60000) && ready.Result);
+                    Assert.True(await Task.WhenAny(ready, Task.Delay(60000)) == ready);
+                    Assert.True(await ready);
                     Assert.False(process.HasExited);
                 }
                 finally

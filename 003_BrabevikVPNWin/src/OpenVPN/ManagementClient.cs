@@ -44,6 +44,7 @@ namespace Brabevik.OpenVPN
                 }
                 catch (SocketException)
                 {
+                    _client.Close();
                     if (DateTime.UtcNow > until)
                         return;
                     Thread.Sleep(500);
@@ -62,8 +63,9 @@ namespace Brabevik.OpenVPN
                     }
                 }
             }
-            catch (Exception) when (_disposed)
+            catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
             {
+                // The connection ended: OpenVPN exited or this client was disposed.
             }
         }
 
