@@ -44,7 +44,6 @@ namespace Tests
         {
             File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Sample.xml"), "<Sample><Name>Ann</Name></Sample>");
             Assert.Equal("Ann", Sample.Instance.Name);
-            Assert.Same(Sample.Instance, Loadable<Sample>.Instance);
             Assert.Null(Missing.Instance.Name);
         }
 

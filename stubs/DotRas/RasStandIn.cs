@@ -24,7 +24,7 @@ namespace DotRas.Design
 
 namespace DotRas
 {
-    public enum RasVpnStrategy { Default, PptpOnly, PptpFirst, L2tpOnly, L2tpFirst, SstpOnly, SstpFirst, IkeV2Only, IkeV2First }
+    public enum RasVpnStrategy { Default, PptpOnly, L2tpOnly, IkeV2Only }
 
     public enum RasDeviceType { Vpn }
 
@@ -332,7 +332,6 @@ namespace DotRas
     {
         public Exception Error { get; internal set; }
         public bool TimedOut { get; internal set; }
-        public bool Connected { get; internal set; }
     }
 
     public sealed class RasDialer : IDisposable
@@ -415,7 +414,7 @@ namespace DotRas
             if (StateChanged != null)
                 StateChanged(this, new StateChangedEventArgs { State = RasConnectionState.Connected });
             if (DialCompleted != null)
-                DialCompleted(this, new DialCompletedEventArgs { Connected = true });
+                DialCompleted(this, new DialCompletedEventArgs());
         }
 
         public void DialAsyncCancel()
