@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security;
 using System.Text;
 using System.Threading;
@@ -57,6 +58,8 @@ namespace Tests
 
                 provider.Disconnect();
                 Assert.False(provider.IsConnected);
+                // A resources lookup raises the resolve for DotRas again: it gets the copy in use.
+                Assert.Same(typeof(RasDialer).Assembly, Assembly.Load("DotRas.resources"));
                 Assert.Equal(new[] { "Connecting vpn.example.com", "Connected vpn.example.com", "Disconnecting vpn.example.com", "Disconnected vpn.example.com" }, events);
             }
         }

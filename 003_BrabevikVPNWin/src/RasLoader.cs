@@ -8,6 +8,8 @@ namespace Brabevik.VPN.Win
 {
     public static class RasLoader
     {
+        private static readonly object _lock = new object();
+        private static Assembly _rasAssembly;
 
         /// <summary>
         /// Must run before any DotRas type is touched, or the runtime tries to bind DotRas from the
@@ -15,8 +17,8 @@ namespace Brabevik.VPN.Win
         /// </summary>
         public static void HookAssemblyResolve()
         {
-            // Each call adds another handler; a second call does no harm, because the first
-            // handler to return an assembly wins.
+            // Each call adds another handler; a second call does no harm, because every handler
+            // returns the same loaded assembly.
             AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
             {
 
@@ -24,7 +26,8 @@ namespace Brabevik.VPN.Win
                 // and other handlers deal with everything else.
                 if (args.Name.ToLower().Contains("dotras"))
                 {
-                    return LoadRasDLL();
+                    lock (_lock)
+                        return _rasAssembly ?? (_rasAssembly = LoadRasDLL());
                 }
                 return null;
             };
@@ -51,7 +54,7 @@ namespace Brabevik.VPN.Win
             var fullPath = Path.Combine(dir, assemblyName);
             Console.WriteLine(string.Format("Loading {0}", fullPath));
             // Loading from bytes means the DLL file is not held open, but the assembly has no load
-            // location, and each call loads a fresh copy.
+            // location, and each call loads a fresh copy, so the handler keeps the first.
             var data = File.ReadAllBytes(fullPath);
             var assembly = Assembly.Load(data);
 

@@ -42,7 +42,7 @@ namespace Brabevik.VPN.Win
                 ));
             }
 
-            ServiceController sc = new ServiceController("OVPNService");
+            using ServiceController sc = new ServiceController("OVPNService");
             if (sc.Status != ServiceControllerStatus.Running)
             {
                 sc.Start();
@@ -62,7 +62,7 @@ namespace Brabevik.VPN.Win
             {
                 if (!IsInstalled()) return;
 
-                ServiceController sc = new ServiceController("OVPNService");
+                using ServiceController sc = new ServiceController("OVPNService");
                 sc.Stop();
                 sc.WaitForStatus(ServiceControllerStatus.Stopped);
             }
@@ -78,10 +78,13 @@ namespace Brabevik.VPN.Win
         /// </summary>
         private static bool IsInstalled()
         {
+            bool installed = false;
             foreach (ServiceController controller in ServiceController.GetServices())
-                if (controller.ServiceName == "OVPNService")
-                    return true;
-            return false;
+            {
+                installed |= controller.ServiceName == "OVPNService";
+                controller.Dispose();
+            }
+            return installed;
         }
     }
 }

@@ -332,6 +332,7 @@ namespace DotRas
     {
         public Exception Error { get; internal set; }
         public bool TimedOut { get; internal set; }
+        public bool Cancelled { get; internal set; }
     }
 
     public sealed class RasDialer : IDisposable
@@ -417,9 +418,13 @@ namespace DotRas
                 DialCompleted(this, new DialCompletedEventArgs());
         }
 
+        /// <summary>
+        /// A dial in progress completes as cancelled, later, on a worker thread.
+        /// </summary>
         public void DialAsyncCancel()
         {
-            _pending = null;
+            if (Interlocked.Exchange(ref _pending, null) != null && DialCompleted != null)
+                ThreadPool.QueueUserWorkItem(_ => DialCompleted(this, new DialCompletedEventArgs { Cancelled = true }));
         }
 
         public void Dispose()

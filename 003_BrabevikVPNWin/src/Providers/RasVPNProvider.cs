@@ -144,7 +144,9 @@ namespace Brabevik.VPN.Win.Providers
                 // which already release the wait.
                 if (args.Error != null) return;
 
-                OnConnected();
+                // A cancelled dial did not connect; its wait is still released below.
+                if (!args.Cancelled)
+                    OnConnected();
 
                 // The short pause gives Connected listeners a head start before the blocked
                 // Connect returns.
