@@ -3,6 +3,7 @@ using System.IO;
 using Brabevik;
 using Brabevik.Logging;
 using Brabevik.Windows;
+using Microsoft.Win32;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -52,6 +53,28 @@ namespace Tests
         {
             Assert.Equal("arial.ttf", RepairFonts.RemoveInvalidCharacters("ar/i/al.ttf"));
             Assert.Equal("arial.ttf", RepairFonts.RemoveInvalidCharacters("arial.ttf"));
+        }
+
+        [Fact]
+        public void RepairKeepsFontEntryHoldingFullPath()
+        {
+            const string fontsKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Fonts";
+            string font = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".ttf");
+            File.WriteAllText(font, "");
+            using (var fonts = Registry.LocalMachine.CreateSubKey(fontsKey))
+                fonts.SetValue("Test (TrueType)", font);
+            try
+            {
+                new RepairFonts().Repair();
+            }
+            catch (Exception)
+            {
+                // the font folder, font cache services and broadcast are Windows-only
+            }
+            Assert.Equal(font, Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + fontsKey, "Test (TrueType)", null));
+            using (var fonts = Registry.LocalMachine.OpenSubKey(fontsKey, true))
+                fonts.DeleteValue("Test (TrueType)", false);
+            File.Delete(font);
         }
 
         [Fact]

@@ -62,8 +62,9 @@ namespace Brabevik.Windows
                         var fontFileName = regKeyFonts.GetValue(fontName).ToString();
                         string fontPath = null;
                         // Path separators and the drive colon are invalid file name characters, so
-                        // a value holding a full path also takes this branch.
-                        if (fontFileName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+                        // a value holding a full path is left to the file check below.
+                        bool isFullPath = fontFileName.IndexOfAny(Path.GetInvalidPathChars()) < 0 && Path.IsPathRooted(fontFileName);
+                        if (!isFullPath && fontFileName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
                         {
                             if (OnUpdateStatus != null)
                                 OnUpdateStatus(String.Format("Entry contains illegal characters {0}", fontName));
@@ -198,12 +199,12 @@ namespace Brabevik.Windows
             if (OnUpdateStatus != null)
                 OnUpdateStatus("Deleting font cache: " + serviceName);
 
-            // Set only after the stop is confirmed, so a service that was already stopped is never
-            // started here.
+            // Set only after this call has stopped the service, or asked it to stop and timed out,
+            // so a service that was already stopped is never started here.
             bool stopFinished = false;
 
             TimeSpan fontCacheTimeout = TimeSpan.FromMilliseconds(5000);
-            var fontCache = new ServiceController(serviceName);
+            using var fontCache = new ServiceController(serviceName);
 
             try
             {
@@ -212,7 +213,7 @@ namespace Brabevik.Windows
                     fontCache.Stop();
 
                     // A stop that takes longer than 5 s throws
-                    // System.ServiceProcess.TimeoutException, which the catch below does not take.
+                    // System.ServiceProcess.TimeoutException, taken below.
                     fontCache.WaitForStatus(ServiceControllerStatus.Stopped, fontCacheTimeout);
 
                     stopFinished = true;
@@ -220,6 +221,10 @@ namespace Brabevik.Windows
             }
             catch (InvalidOperationException) //catch that service not found
             {
+            }
+            catch (System.ServiceProcess.TimeoutException) // still stopping: restarted below if it has stopped by then
+            {
+                stopFinished = true;
             }
 
             try
@@ -248,6 +253,7 @@ namespace Brabevik.Windows
                 // either way.
                 if (stopFinished)
                 {
+                    fontCache.Refresh();
                     if (fontCache.Status == ServiceControllerStatus.Stopped)
                     {
                         fontCache.Start();
@@ -342,7 +348,7 @@ namespace Brabevik.Windows
         {
             // The process exits with code 0 as soon as the helper starts. If the start throws, the
             // exception reaches the caller before Exit runs.
-            System.Diagnostics.Process.Start(FONTFIX_FILEPATH, String.Format("{0} {1}", exePath, processArgs));
+            System.Diagnostics.Process.Start(FONTFIX_FILEPATH, String.Format("\"{0}\" {1}", exePath, processArgs));
             System.Environment.Exit(0);
         }
 

@@ -66,6 +66,7 @@ namespace Garleria.WPF
 					_backgroundPen = new Pen(BackgroundBrush, BarThickness);
 				}
 				_backgroundPen.Brush = BackgroundBrush;
+				_backgroundPen.Thickness = BarThickness;
 
 				return _backgroundPen;
 			}
@@ -89,6 +90,7 @@ namespace Garleria.WPF
 					_progressPen = new Pen(ProgressBrush, BarThickness);
 				}
 				_progressPen.Brush = ProgressBrush;
+				_progressPen.Thickness = BarThickness;
 
 				return _progressPen;
 			}
@@ -105,6 +107,7 @@ namespace Garleria.WPF
 					return _shinePen;
 				}
 				_shinePen.Brush = brush;
+				_shinePen.Thickness = BarThickness;
 				return _shinePen;
 
 			}
@@ -118,6 +121,8 @@ namespace Garleria.WPF
 				{
 					_innerFillPen = new Pen(InnerFill, BarThickness);
 				}
+				_innerFillPen.Brush = InnerFill;
+				_innerFillPen.Thickness = BarThickness;
 				return _innerFillPen;
 			}
 		}
@@ -145,14 +150,14 @@ namespace Garleria.WPF
 				PopulateAnimationPens();
 				
 				// Adds the same half-gap offset as the progress bar, so the highlight lines up
-				// with the shifted start. Index = (int)(AnimationAngle + gap/2), plus 360 for
-				// counterclockwise. The sum must stay below 360 or the array index goes out of
-				// range; for example, AnimationAngle 350 with a 20 degree gap gives 360.
-				int animationAngleIndex = (int)(AnimationAngle + AngleExcludedPercentage / 2);
+				// with the shifted start. Index = (int)(AnimationAngle + gap/2) % 360, plus 360 for
+				// counterclockwise; for example, AnimationAngle 350 with a 20 degree gap gives 0.
+				int animationAngleIndex = (int)(AnimationAngle + AngleExcludedPercentage / 2) % 360;
 				if (Direction == SweepDirection.Counterclockwise)
 				{
 					animationAngleIndex += 360;
 				}
+				_animationPens[animationAngleIndex].Thickness = BarThickness;
 				return _animationPens[animationAngleIndex];
 			
 			
@@ -168,6 +173,7 @@ namespace Garleria.WPF
 					_thumbStrokePen = new Pen(ThumbStrokeBrush, THUMB_STROKE_THICKNESS);
 					return _thumbStrokePen;
 				}
+				_thumbStrokePen.Brush = ThumbStrokeBrush;
 				return _thumbStrokePen;
 			}
 		}
@@ -358,7 +364,7 @@ namespace Garleria.WPF
 				}
 
 				// Pens were already updated above. Setting through a binding or style bypasses
-				// this setter, so cached pens then keep their old thickness.
+				// this setter; the pen getters then take the new thickness.
 				if (value == (double) GetValue(BarThicknessProperty)) return;
 				SetValue(BarThicknessProperty, value);
 			}
@@ -449,7 +455,22 @@ namespace Garleria.WPF
 
 		protected static void UpdateArc(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
-			((ArcWithThumb) d)?.InvalidateVisual();
+			var arc = (ArcWithThumb) d;
+			// The cached geometries and shine brush are built again for the new shape or shine.
+			if (e.Property == ArcWidthProperty || e.Property == ArcHeightProperty || e.Property == BarThicknessProperty
+				|| e.Property == OriginRotationDegreesProperty || e.Property == DirectionProperty)
+			{
+				arc._fullArc = null;
+				arc._currentProgressBarGeomerty = null;
+				arc._animationGeometry = null;
+				arc.InvalidateMeasure();
+			}
+			if (e.Property == ShineColourProperty || e.Property == ShineStrengthProperty)
+			{
+				arc._shineBrush = new CachedBrush();
+				arc._previousShineRotationDegrees = 0;
+			}
+			arc.InvalidateVisual();
 		}
 
 		protected override Geometry DefiningGeometry
@@ -458,8 +479,7 @@ namespace Garleria.WPF
 			{
 				// Until Loaded fires, the full-ring geometry is rebuilt on every access, because
 				// ArcWidth, ArcHeight and BarThickness may still be changing from their initial
-				// values. After loading, the first geometry is kept for good, so later size
-				// changes do not reach it.
+				// values. After loading, it is kept until UpdateArc clears it for a new shape.
 				if (_fullArc == null || !_isLoaded)
 				{
 					_fullArc = GetArcGeometry(0, END_ANGLE);
@@ -510,9 +530,9 @@ namespace Garleria.WPF
 			}
 			else
 			{
-				// The solid bar geometry is rebuilt only when the shifted angles change, or before
-				// loading. Changes to width, height, thickness, rotation or direction alone reuse
-				// the old geometry once loaded.
+				// The solid bar geometry is rebuilt only when the shifted angles change, before
+				// loading, or when UpdateArc clears it for a new width, height, thickness, rotation
+				// or direction.
 				if (progressBarStartAngleThumbAdjusted != _previousProgressBarStartAngleThumbAdjusted
 					|| progressBarEndAngleThumbAdjusted != _previousProgressBarEndAngleThumbAdjusted
 					|| _currentProgressBarGeomerty == null
@@ -672,8 +692,8 @@ namespace Garleria.WPF
 			// than through a copy.
 			if (_shineBrush.Brush == null)
 			{
-				// The gradient colours and strength are fixed when the brush is first built. Later
-				// changes to ShineColour or ShineStrength do not reach this cached brush.
+				// The gradient colours and strength are fixed when the brush is built. UpdateArc
+				// clears it when ShineColour or ShineStrength changes.
 				_shineBrush.Brush = new RadialGradientBrush
 				{
 					GradientStops = new GradientStopCollection(2)
