@@ -41,13 +41,13 @@ namespace SecurityService
     [StructLayout(LayoutKind.Sequential)]
     public struct ServiceStatus
     {
-        public long dwServiceType;
+        public int dwServiceType;
         public ServiceState dwCurrentState;
-        public long dwControlsAccepted;
-        public long dwWin32ExitCode;
-        public long dwServiceSpecificExitCode;
-        public long dwCheckPoint;
-        public long dwWaitHint;
+        public int dwControlsAccepted;
+        public int dwWin32ExitCode;
+        public int dwServiceSpecificExitCode;
+        public int dwCheckPoint;
+        public int dwWaitHint;
     };
 
     public class SecurityService : ServiceBase
@@ -149,7 +149,7 @@ namespace SecurityService
 
             LogC.Flush();
 
-            Environment.Exit(0);
+            Environment.Exit(1);
         }
 
         protected override void OnStop()
@@ -203,8 +203,8 @@ namespace SecurityService
         {
             Log.Info("Shutting down");
 
-            AsyncHelper.BeginExecute(StopEverything);
-                
+            StopEverything();
+
             _status.dwCurrentState = ServiceState.SERVICE_STOPPED;
             SetServiceStatus(ServiceHandle, ref _status);
 
@@ -221,12 +221,15 @@ namespace SecurityService
             switch (changeDescription.Reason)
             {
                 case SessionChangeReason.SessionLogon:
-                    LaunchApp();
+                    LaunchApp(changeDescription.SessionId);
                     break;
             }
         }
 
-        private static void LaunchApp()
+        /// <summary>
+        /// Starts the tray app as the user of the given session, or of any session running explorer.
+        /// </summary>
+        private static void LaunchApp(int? sessionId = null)
         {
             Log.Info("Launching tray application, waiting for explorer.exe to be running");
             string brandName = Config.Instance.BrandName;
@@ -260,17 +263,17 @@ namespace SecurityService
 
                 Log.Info($"Now launching tray application. Explorer running = {success}, timeout = {exceptions > 18}");
 
-                RunAsUser(appPath);
+                RunAsUser(appPath, sessionId);
             });
         }
 
-        private static void RunAsUser(string cmd)
+        private static void RunAsUser(string cmd, int? sessionId)
         {
             Process runasproc = null;
 
             for (int i = 0; i < 60; i++)
             {
-                runasproc = Process.GetProcessesByName("explorer").FirstOrDefault();
+                runasproc = Process.GetProcessesByName("explorer").FirstOrDefault(p => sessionId == null || p.SessionId == sessionId);
                 if (runasproc != null)
                     break;
 
@@ -300,6 +303,11 @@ namespace SecurityService
             catch (Exception ex)
             {
                 Log.Exception("run_app", ex);
+            }
+            finally
+            {
+                Processes.DestroyEnvironmentBlock(envblock);
+                Security.CloseHandle(dupe);
             }
         }
 

@@ -16,7 +16,7 @@ namespace Brabevik.Windows
         private static extern IntPtr OpenProcess(uint access, bool inherit, uint processId);
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        internal static extern bool CloseHandle(IntPtr handle);
+        public static extern bool CloseHandle(IntPtr handle);
 
         [DllImport("advapi32.dll", SetLastError = true)]
         private static extern bool OpenProcessToken(IntPtr process, uint access, out IntPtr token);
