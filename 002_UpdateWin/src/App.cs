@@ -16,9 +16,12 @@ namespace Update.Win
         private RaygunClient _raygunClient;
         public App()
         {
-            // Subscribed first, before logging and client setup, so a crash in any later step
-            // still reaches the handler.
+            // Subscribed first, with the client made next, before logging setup, so a crash in any
+            // later step still reaches the handler and is reported.
             AppDomain.CurrentDomain.UnhandledException += CurrentDomainOnUnhandledException;
+            _raygunClient = new RaygunClient("YOUR_RAYGUN_API_KEY");
+            _raygunClient.ApplicationVersion = SSApp.VERSION_STRING + ".w";
+
             Log.BasicConfigure(
                 System.IO.Path.Combine(AppInfo.LogDirectory, "updater.log"),
                 "{Asctime} : {Category,10} : {LevelName} : {Message} : {InterestingObjects}",
@@ -28,9 +31,6 @@ namespace Update.Win
 
             LogC.FileName = "updater";
             Log.Info("Application started");
-
-            _raygunClient = new RaygunClient("YOUR_RAYGUN_API_KEY");
-            _raygunClient.ApplicationVersion = SSApp.VERSION_STRING + ".w";
 
             // The update runs inside the constructor, so the WPF message loop never starts and
             // OnExit is not reached on this path.
@@ -69,6 +69,10 @@ namespace Update.Win
 
             try
             {
+                // Logged first and inside the try, so neither a missing account nor a logging
+                // failure can stop the log line or the send below.
+                Log.Exception("CRASH", ex, "");
+
                 customData["PlanName"] = Loadable<Account>.Instance.PlanName;
                 customData["PlanExpiry"] = Loadable<Account>.Instance.PlanExpires;
                 customData["OS"] = Environment.OSVersion.ToString();
@@ -77,9 +81,6 @@ namespace Update.Win
                 customData["Brand"] = Loadable<Config>.Instance.BrandName;
                 customData["Frameworks"] = string.Join(", ", Platform.DotNetFrameworksInstalled);
                 customData["CLR"] = Environment.Version.ToString();
-
-                // Logged inside the try, so a logging failure cannot stop the send below.
-                Log.Exception("CRASH", ex, "");
             }
             catch (Exception)
             {
@@ -89,7 +90,7 @@ namespace Update.Win
             _raygunClient.Send(ex, null, customData);
             LogC.Flush();
 
-            Environment.Exit(0);
+            Environment.Exit(1);
         }
 
         protected override void OnExit(System.Windows.ExitEventArgs e)
