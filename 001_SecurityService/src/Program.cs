@@ -100,8 +100,8 @@ namespace SecurityService
                 ServiceInstaller service_installer = new ServiceInstaller();
                 string path = Process.GetCurrentProcess().MainModule.FileName;
                 path = Path.GetFullPath(path);
-                InstallContext contex = new InstallContext(Path.Combine(Brabevik.Info.AppInfo.LogDirectory, "service_install.log"), new[] { String.Format("/assemblypath={0}", path) });
-                service_installer.Context = contex;
+                InstallContext context = new InstallContext(Path.Combine(Brabevik.Info.AppInfo.LogDirectory, "service_install.log"), new[] { String.Format("/assemblypath={0}", path) });
+                service_installer.Context = context;
                 service_installer.ServiceName = SERVICE_NAME;
                 service_installer.DisplayName = "PC Security Management Service";
                 service_installer.Description = "Responsible for managing PC security";
