@@ -35,7 +35,7 @@ namespace Brabevik.VPN.Win
 
         private static Assembly LoadRasDLL()
         {
-            string dir = PathHelper.Combine(Brabevik.Info.AppInfo.AppDirectory, "Providers", "DotRas", "Lib");
+            string dir = PathHelper.Combine(AppInfo.AppDirectory, "Providers", "DotRas", "Lib");
             string assemblyName = "DotRas.Win8.dll";
             // Any OS not listed, including Win8 and later, falls through to the Win8 build.
             switch (Platform.OSVersion)
@@ -52,13 +52,10 @@ namespace Brabevik.VPN.Win
             }
 
             var fullPath = Path.Combine(dir, assemblyName);
-            Console.WriteLine(string.Format("Loading {0}", fullPath));
+            Console.WriteLine("Loading {0}", fullPath);
             // Loading from bytes means the DLL file is not held open, but the assembly has no load
             // location, and each call loads a fresh copy, so the handler keeps the first.
-            var data = File.ReadAllBytes(fullPath);
-            var assembly = Assembly.Load(data);
-
-            return assembly;
+            return Assembly.Load(File.ReadAllBytes(fullPath));
         }
     }
 }

@@ -15,7 +15,7 @@ namespace Brabevik.VPN.Win
     {
         private ClientContainer<Brabevik.OpenVPN.ipc.IWCFService> _wcfClientContainer;
 
-        public WindowsOpenVPNHelper() : base()
+        public WindowsOpenVPNHelper()
         {
             _wcfClientContainer = new ClientContainer<Brabevik.OpenVPN.ipc.IWCFService>(
                 "net.pipe://localhost/jdivpn/jdivpnservice"

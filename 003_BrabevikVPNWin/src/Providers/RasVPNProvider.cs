@@ -53,12 +53,12 @@ namespace Brabevik.VPN.Win.Providers
         public event ConnectionStateHandler ConnectError;
         public event EventHandler<BandwidthUsage> BandwidthUsageUpdated;
 
-        public RasVPNProvider(string connectionName, L2TPSecretHandler lt2pSecretHandler)
+        public RasVPNProvider(string connectionName, L2TPSecretHandler l2tpSecretHandler)
         {
             // Hooked in the constructor so that the DotRas-typed fields and the later calls can
             // resolve the OS-specific assembly.
             RasLoader.HookAssemblyResolve();
-            this._l2TpSecretHandler = lt2pSecretHandler;
+            this._l2TpSecretHandler = l2tpSecretHandler;
             this._connectionName = connectionName;
         }
 
@@ -108,10 +108,10 @@ namespace Brabevik.VPN.Win.Providers
                 {
                     Log.Error(
                         "VPN_CONNECT",
-                        args.ErrorMessage ?? GetText.L._("An error occured during the connection attempt (Error: {0})",                              args.ErrorCode)
+                        args.ErrorMessage ?? GetText.L._("An error occured during the connection attempt (Error: {0})", args.ErrorCode)
                     );
 
-                    OnConnectionError(new RasDialException(args.ErrorMessage ?? (GetText.L._("An error occured during the connection attempt (Error: {0})", args.ErrorCode))));
+                    OnConnectionError(new RasDialException(args.ErrorMessage ?? GetText.L._("An error occured during the connection attempt (Error: {0})", args.ErrorCode)));
                     OnDisconnected(this._currentServer);
                     // Releases the thread blocked in createEntry after the error events have been
                     // raised.
@@ -233,8 +233,7 @@ namespace Brabevik.VPN.Win.Providers
                     this._currentHandle = _currentConnection.Handle;
                     // Reads the server from the phonebook entry. If the entry is gone this throws
                     // and the attach is abandoned.
-                    var host = this._book.Entries[_currentConnection.EntryName].PhoneNumber;
-                    this._currentServer = host;
+                    this._currentServer = this._book.Entries[_currentConnection.EntryName].PhoneNumber;
                     setupConnectionWatcher();
 
                     if (this._currentConnection.GetConnectionStatus().ConnectionState ==
