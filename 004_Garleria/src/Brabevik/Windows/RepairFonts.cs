@@ -393,7 +393,7 @@ namespace Brabevik.Windows
                 if (User.IsAdministrator())
                 {
                     Log.Info("REPAIR FONTS", "Running as admin");
-                    var repairFonts = new Windows.RepairFonts();
+                    var repairFonts = new RepairFonts();
                     repairFonts.OnUpdateStatus += (string s) => Log.Info("REPAIR FONTS", s);
                     repairFonts.Repair();
 

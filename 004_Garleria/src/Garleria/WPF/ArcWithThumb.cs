@@ -31,7 +31,7 @@ namespace Garleria.WPF
 
 		private double _previousProgressBarStartAngleThumbAdjusted = 0;
 		private double _previousProgressBarEndAngleThumbAdjusted = 0;
-		private Geometry _currentProgressBarGeomerty;
+		private Geometry _currentProgressBarGeometry;
 
 		private Geometry _animationGeometry;
 		private SweepDirection _previousAnimationDirection = SweepDirection.Counterclockwise;
@@ -461,7 +461,7 @@ namespace Garleria.WPF
 				|| e.Property == OriginRotationDegreesProperty || e.Property == DirectionProperty)
 			{
 				arc._fullArc = null;
-				arc._currentProgressBarGeomerty = null;
+				arc._currentProgressBarGeometry = null;
 				arc._animationGeometry = null;
 				arc.InvalidateMeasure();
 			}
@@ -535,12 +535,12 @@ namespace Garleria.WPF
 				// or direction.
 				if (progressBarStartAngleThumbAdjusted != _previousProgressBarStartAngleThumbAdjusted
 					|| progressBarEndAngleThumbAdjusted != _previousProgressBarEndAngleThumbAdjusted
-					|| _currentProgressBarGeomerty == null
+					|| _currentProgressBarGeometry == null
 					|| !_isLoaded)
 				{
-					_currentProgressBarGeomerty = GetArcGeometry(progressBarStartAngleThumbAdjusted, progressBarEndAngleThumbAdjusted);
+					_currentProgressBarGeometry = GetArcGeometry(progressBarStartAngleThumbAdjusted, progressBarEndAngleThumbAdjusted);
 				}
-				DrawSolidBar(drawingContext, ProgressPen, _currentProgressBarGeomerty);
+				DrawSolidBar(drawingContext, ProgressPen, _currentProgressBarGeometry);
 			}
 
 			DrawShineInBar(drawingContext);
@@ -653,11 +653,11 @@ namespace Garleria.WPF
 
 			try
 			{
-				FormattedText formattedText = new FormattedText((ThumbText ?? string.Empty), CultureInfo.CurrentCulture, CultureInfo.CurrentCulture.TextInfo.IsRightToLeft ? System.Windows.FlowDirection.RightToLeft : System.Windows.FlowDirection.LeftToRight, ThumbTypeFace, ThumbTextSize, ThumbTextBrush);
+				FormattedText formattedText = new FormattedText(ThumbText ?? string.Empty, CultureInfo.CurrentCulture, CultureInfo.CurrentCulture.TextInfo.IsRightToLeft ? System.Windows.FlowDirection.RightToLeft : System.Windows.FlowDirection.LeftToRight, ThumbTypeFace, ThumbTextSize, ThumbTextBrush);
 
 				double fontSize = ThumbTextSize;
 				bool staticFont = false;
-				double desiredThumbTextWidth = ((thumbRadius * 2) - (2));
+				double desiredThumbTextWidth = thumbRadius * 2 - 2;
 
 				// Shrinks the font one point at a time until the text fits inside the thumb, with
 				// 1px of margin on each side. If it still does not fit below size 1, it reverts to
@@ -782,9 +782,7 @@ namespace Garleria.WPF
 
 		private Point GetCenterPoint()
 		{
-			var cx = ArcWidth / 2;
-			var cy = ArcHeight / 2;
-			return new Point(cx, cy);
+			return new Point(ArcWidth / 2, ArcHeight / 2);
 		}
 
 		private static Brush[] _animationBrushes;
